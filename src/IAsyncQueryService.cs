@@ -1,0 +1,10 @@
+namespace Dalsalix.Zalvalor.Infrastructure
+{
+    using System.Threading.Tasks;
+    using SimpleInjector;
+
+    public interface IAsyncQueryService
+    {
+        Task<TResult> ExecuteQueryAsync<TResult>(IQuery<TResult> query);
+    }
+}

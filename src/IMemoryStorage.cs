@@ -1,0 +1,7 @@
+namespace Dalsalix.Zalvalor.Infrastructure
+{
+    public interface IMemoryStorage
+    {
+        string GetInMemoryTemporaryFilePath(string fileExtension);
+    }
+}

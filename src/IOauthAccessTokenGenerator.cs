@@ -1,0 +1,7 @@
+namespace Dalsalix.Zalvalor.Infrastructure
+{
+    public interface IOauthAccessTokenGenerator
+    {
+        string GenerateAccessToken(TokenInfo tokenInfo);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dalsalix.Zalvalor.Infrastructure
+{
+    public interface IQueryHandler<TQuery, TResult>
+    {
+        TResult Handle(TQuery query);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dalsalix.Zalvalor.Infrastructure
+{
+    public interface IQueryService
+    {
+        TResult ExecuteQuery<TResult>(IQuery<TResult> query);
+    }
+}

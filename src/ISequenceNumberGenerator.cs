@@ -1,0 +1,9 @@
+namespace Dalsalix.Zalvalor.Infrastructure
+{
+    public interface ISequenceNumberGenerator
+    {
+        long NextLongNumber { get; }
+
+        void BlockAndSave();
+    }
+}

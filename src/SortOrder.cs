@@ -1,0 +1,8 @@
+namespace Dalsalix.Zalvalor.Infrastructure
+{
+    public enum SortOrder
+    { 
+        Ascending = 1,
+        Descending = -1
+    }
+}
