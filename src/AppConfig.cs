@@ -1,4 +1,3 @@
-using Dalsalix.Zalvalor.Entities.PersistentModels;
 using System;
 using System.Configuration;
 using System.Collections.Generic;

@@ -27,7 +27,6 @@ namespace Dalsalix.Zalvalor.Infrastructure
                               HostName = this.hostName,
                               Port = AmqpTcpEndpoint.UseDefaultPort,
                               VirtualHost = "/",
-                              Protocol = Protocols.DefaultProtocol,
                               ContinuationTimeout = new TimeSpan(0, 0, 2)
                           };
             // The constructor opens the connection and channel and declares the queue, so a broker
@@ -53,7 +52,6 @@ namespace Dalsalix.Zalvalor.Infrastructure
                               HostName = this.hostName,
                               Port = AmqpTcpEndpoint.UseDefaultPort,
                               VirtualHost = "/",
-                              Protocol = Protocols.DefaultProtocol,
                               ContinuationTimeout = new TimeSpan(0, 0, 2)
                           };
             try

@@ -23,7 +23,6 @@ namespace Dalsalix.Zalvalor.Infrastructure
                 HostName = hostname,
                 Port = AmqpTcpEndpoint.UseDefaultPort,
                 VirtualHost = "/",
-                Protocol = Protocols.DefaultProtocol
             };
 
             using (var conn = connectionFactory.CreateConnection())

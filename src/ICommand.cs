@@ -1,0 +1,9 @@
+namespace Dalsalix.Zalvalor.Infrastructure
+{
+    /// <summary>
+    /// A command for the legacy CommandBus.
+    /// </summary>
+    public interface ICommand
+    {
+    }
+}
