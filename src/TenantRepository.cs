@@ -20,14 +20,15 @@ namespace Dalsalix.Zalvalor.Infrastructure
 
         private List<Site> sites;
         private List<Tenant> tenants;
+        private readonly IMongoDatabase tenantRegistrationDatabaseContext;
 
         /// <summary>
-        /// All sites and tenants are read once here; later registrations are not seen until the
+        /// All sites and tenants are read once here; registrations made elsewhere later are not seen until the
         /// process restarts.
         /// </summary>
         private TenantRepository(IAppSettings appSettings)
         {
-            var tenantRegistrationDatabaseContext =
+            this.tenantRegistrationDatabaseContext =
                 new MongoClient(appSettings.TenantRegistrationDatabaseConnectionString)
                     .GetDatabase(TENANT_REGISTRATION_DATABASE_NAME);
 
@@ -69,15 +70,27 @@ namespace Dalsalix.Zalvalor.Infrastructure
             return this.tenants.SingleOrDefault(t => t.TenantName == tenantName);
         }
 
+        /// <summary>
+        /// Stores both registrations and adds them to the cached lists, so lookups see them at once.
+        /// </summary>
         public void SaveTenant(Tenant tenant, Site adminSite)
         {
-           
+            this.tenantRegistrationDatabaseContext.GetCollection<Tenant>("Tenants").InsertOne(tenant);
+            this.tenantRegistrationDatabaseContext.GetCollection<Site>("Sites").InsertOne(adminSite);
+            this.tenants.Add(tenant);
+            this.sites.Add(adminSite);
         }
 
         public void CreateDatabase(string tenantId, User tenantAdmin, RoleFeatureMap adminRoleFeatureMap,
             UserRoleMap adminUserRoleMap, MailServerConfiguration[] mailServerConfigurations, EmailTemplate[] mailTemplates)
         {
-          
+            // The tenant's own database, opened as ZalvalorMongoDbDataContextProvider opens it.
+            var tenantDatabase = new ZalvalorMongoDbDataContextProvider(this).GetTenantDataContext(tenantId);
+            tenantDatabase.GetCollection<User>("Users").InsertOne(tenantAdmin);
+            tenantDatabase.GetCollection<RoleFeatureMap>("RoleFeatureMaps").InsertOne(adminRoleFeatureMap);
+            tenantDatabase.GetCollection<UserRoleMap>("UserRoleMaps").InsertOne(adminUserRoleMap);
+            tenantDatabase.GetCollection<MailServerConfiguration>("MailServerConfigurations").InsertMany(mailServerConfigurations);
+            tenantDatabase.GetCollection<EmailTemplate>("EmailTemplates").InsertMany(mailTemplates);
         }
 
         public IEnumerable<Site> GetSitesByTenantId(string tenantId)
