@@ -15,7 +15,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -83,19 +82,23 @@ namespace OutsideServices
 
             if (request.HttpMethod == "POST" && path.Equals("/Security/token", StringComparison.OrdinalIgnoreCase))
             {
-                var form = HttpUtility.ParseQueryString(body);
-                string user;
-                if (form["grant_type"] == "password" && !string.IsNullOrEmpty(form["username"]))
+                var form = body.Split('&').Select(p => p.Split('=')).ToDictionary(p => Decode(p[0]), p => p.Length > 1 ? Decode(p[1]) : null);
+                string grantType, userName, refreshToken, clientId, user;
+                form.TryGetValue("grant_type", out grantType);
+                form.TryGetValue("username", out userName);
+                form.TryGetValue("refresh_token", out refreshToken);
+                form.TryGetValue("client_id", out clientId);
+                if (grantType == "password" && !string.IsNullOrEmpty(userName))
                 {
                     Interlocked.Increment(ref PasswordGrants);
-                    var refreshToken = Guid.NewGuid().ToString("n");
-                    refreshTokens[refreshToken] = form["username"];
-                    Write(context.Response, 200, new { access_token = NewAccessToken(form["username"]), refresh_token = refreshToken, client_id = "client-" + form["username"] });
+                    var newRefreshToken = Guid.NewGuid().ToString("n");
+                    refreshTokens[newRefreshToken] = userName;
+                    Write(context.Response, 200, new { access_token = NewAccessToken(userName), refresh_token = newRefreshToken, client_id = "client-" + userName });
                 }
-                else if (form["grant_type"] == "refresh_token" && form["refresh_token"] != null && refreshTokens.TryGetValue(form["refresh_token"], out user))
+                else if (grantType == "refresh_token" && refreshToken != null && refreshTokens.TryGetValue(refreshToken, out user))
                 {
                     Interlocked.Increment(ref RefreshGrants);
-                    Write(context.Response, 200, new { access_token = NewAccessToken(user), refresh_token = form["refresh_token"], client_id = form["client_id"] });
+                    Write(context.Response, 200, new { access_token = NewAccessToken(user), refresh_token = refreshToken, client_id = clientId });
                 }
                 else
                 {
@@ -130,6 +133,8 @@ namespace OutsideServices
                 Write(context.Response, 404, new { message = "Not found" });
             }
         }
+
+        private static string Decode(string value) => Uri.UnescapeDataString(value.Replace('+', ' '));
 
         private static string NewAccessToken(string user)
         {
