@@ -29,7 +29,7 @@ namespace Dalsalix.Zalvalor.Infrastructure
                 // dynamic dispatch calls HandleAsync without knowing the closed handler type at
                 // compile time; a missing registration also lands in the catch below.
                 dynamic handler = this.container.GetInstance(handlerInterfaceType);
-                TResult result = await handler.HandleAsync(query);
+                TResult result = await handler.HandleAsync((dynamic)query);
 
                 return result;
             }
