@@ -28,7 +28,6 @@ namespace Dalsalix.AppSuite.DataDefination.Core.PrimaryEntities
     public class User : EntityBase
     {
         public string UserName { get; set; }
-        public string Email { get; set; }
     }
 
     public class UserRoleMap : EntityBase

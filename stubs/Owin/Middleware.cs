@@ -70,7 +70,6 @@ namespace Microsoft.Owin.Security.DataHandler.Encoder
     public class Base64UrlTextEncoder
     {
         public byte[] Decode(string text) => Jose.Base64Url.Decode(text);
-        public string Encode(byte[] data) => Jose.Base64Url.Encode(data);
     }
 
     public static class TextEncodings
