@@ -143,7 +143,8 @@ namespace Dalsalix.Zalvalor.Infrastructure.Tests
         [Fact]
         public void Bearer_TokenFromTheSettingsAuthenticatesTheRequest()
         {
-            var context = JObject.Parse(Body(Get("Sample/Context", Token())));
+            var token = Token();
+            var context = JObject.Parse(Body(Get("Sample/Context", token)));
 
             Assert.True((bool)context["IsAuthenticated"]);
             Assert.True((bool)context["IsUserAuthenticated"]);
@@ -151,7 +152,7 @@ namespace Dalsalix.Zalvalor.Infrastructure.Tests
             Assert.Equal(new[] { "admin", "appuser" }, context["Roles"].ToObject<string[]>());
             Assert.Equal("ann", (string)context["UserName"]);
             Assert.Equal("ann@one.example.org", (string)context["Email"]);
-            Assert.Equal(Token().Length, ((string)context["OauthBearerToken"]).Length);
+            Assert.Equal(token, (string)context["OauthBearerToken"]);
             Assert.Equal("\"" + TestServers.TenantId + "\"", Body(Get("Sample/SiteTokenTenant", Token())));
         }
 

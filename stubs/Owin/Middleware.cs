@@ -227,7 +227,7 @@ namespace Microsoft.Owin.WebApi
                     request.Content.Headers.TryAddWithoutValidation(header.Key, header.Value);
             }
 
-            var user = context.Request.User as System.Security.Principal.IPrincipal ?? new ClaimsPrincipal(new ClaimsIdentity());
+            var user = context.Request.User ?? new ClaimsPrincipal(new ClaimsIdentity());
             request.SetRequestContext(new HttpRequestContext { Principal = user, Configuration = configuration, IsLocal = true, VirtualPathRoot = "/" });
             Thread.CurrentPrincipal = user;
 
