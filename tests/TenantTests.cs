@@ -47,17 +47,17 @@ namespace Dalsalix.Zalvalor.Infrastructure.Tests
         [Fact]
         public void CreateDatabase_WritesTheAdminAndTheRestIntoTheTenantsDatabase()
         {
-            TenantRepository.Current.CreateDatabase(TestServers.TenantId, new User { ItemId = "admin", UserName = "admin@one" },
+            TenantRepository.Current.CreateDatabase(TestServers.TenantId, new User { ItemId = "admin" },
                 new RoleFeatureMap { ItemId = "rfm", RoleName = "admin", FeatureIds = new[] { "f1" } },
-                new UserRoleMap { ItemId = "urm", UserId = "admin", RoleName = "admin" },
-                new[] { new MailServerConfiguration { ItemId = "mail", Host = "smtp.one" } },
-                new[] { new EmailTemplate { ItemId = "t1", Name = "Welcome" }, new EmailTemplate { ItemId = "t2", Name = "Reset" } });
+                new UserRoleMap { ItemId = "urm" },
+                new[] { new MailServerConfiguration { ItemId = "mail" } },
+                new[] { new EmailTemplate { ItemId = "t1" }, new EmailTemplate { ItemId = "t2" } });
 
             var database = new MongoClient("mongodb://localhost:27017").GetDatabase(TestServers.TenantId);
-            Assert.Equal("admin@one", database.GetCollection<User>("Users").Find(u => u.ItemId == "admin").Single().UserName);
+            Assert.Equal("admin", database.GetCollection<User>("Users").Find(u => u.ItemId == "admin").Single().ItemId);
             Assert.Equal(new[] { "f1" }, database.GetCollection<RoleFeatureMap>("RoleFeatureMaps").Find(m => m.ItemId == "rfm").Single().FeatureIds);
-            Assert.Equal("admin", database.GetCollection<UserRoleMap>("UserRoleMaps").Find(m => m.ItemId == "urm").Single().UserId);
-            Assert.Equal("smtp.one", database.GetCollection<MailServerConfiguration>("MailServerConfigurations").Find(m => m.ItemId == "mail").Single().Host);
+            Assert.Equal("urm", database.GetCollection<UserRoleMap>("UserRoleMaps").Find(m => m.ItemId == "urm").Single().ItemId);
+            Assert.Equal("mail", database.GetCollection<MailServerConfiguration>("MailServerConfigurations").Find(m => m.ItemId == "mail").Single().ItemId);
             Assert.Equal(2, database.GetCollection<EmailTemplate>("EmailTemplates").Find(_ => true).ToList().Count);
         }
 

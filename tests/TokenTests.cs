@@ -40,7 +40,7 @@ namespace Dalsalix.Zalvalor.Infrastructure.Tests
         [Fact]
         public void TwoFactorInfo_SerializedComesBackWhole()
         {
-            var info = TwoFactorAuthenticationInfo.Create(new User { ItemId = "u1", UserName = "ann" });
+            var info = TwoFactorAuthenticationInfo.Create(new User { ItemId = "u1" });
 
             var copy = TwoFactorAuthenticationInfo.GetFromBase64String(info.Serilize());
 

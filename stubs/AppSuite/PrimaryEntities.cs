@@ -27,13 +27,10 @@ namespace Dalsalix.AppSuite.DataDefination.Core.PrimaryEntities
 
     public class User : EntityBase
     {
-        public string UserName { get; set; }
     }
 
     public class UserRoleMap : EntityBase
     {
-        public string UserId { get; set; }
-        public string RoleName { get; set; }
     }
 
     public class RoleFeatureMap : EntityBase
@@ -48,12 +45,10 @@ namespace Dalsalix.AppSuite.DataDefination.Core.PrimaryEntities
 
     public class MailServerConfiguration : EntityBase
     {
-        public string Host { get; set; }
     }
 
     public class EmailTemplate : EntityBase
     {
-        public string Name { get; set; }
     }
 
     /// <summary>

@@ -25,9 +25,6 @@ namespace Twilio
 {
     public class Message
     {
-        public string From { get; set; }
-        public string To { get; set; }
-        public string Body { get; set; }
         public string ErrorMessage { get; set; }
     }
 
@@ -42,7 +39,7 @@ namespace Twilio
 
         public Message SendMessage(string from, string to, string body)
         {
-            var message = new Message { From = from, To = to, Body = body };
+            var message = new Message();
             if (string.IsNullOrWhiteSpace(from) || string.IsNullOrWhiteSpace(to))
                 message.ErrorMessage = "A 'From' and a 'To' phone number are required.";
             else

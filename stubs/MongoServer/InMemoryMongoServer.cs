@@ -2,7 +2,7 @@
 // MongoDB.Driver 2.30 uses, for what this project's calls send. It answers the legacy OP_QUERY
 // handshake (hello/isMaster) and then OP_MSG commands: hello, buildInfo, ping, endSessions,
 // insert, find (empty filter, equality, $eq, $ne and $and of those; a projection of named
-// fields, _id kept), getMore and killCursors. Databases and collections live in memory for the
+// fields, _id kept) and killCursors. Databases and collections live in memory for the
 // life of the process. Listens on loopback, port 27017 unless given another.
 using System;
 using System.Collections.Generic;
@@ -170,8 +170,6 @@ namespace MongoServer
                     return new BsonDocument { { "n", documents.Count }, { "ok", 1.0 } };
                 case "find":
                     return Find(command);
-                case "getMore":
-                    return new BsonDocument { { "cursor", new BsonDocument { { "nextBatch", new BsonArray() }, { "id", 0L }, { "ns", command["$db"] + "." + command["collection"] } } }, { "ok", 1.0 } };
                 default:
                     // ping, endSessions, killCursors and the driver's other housekeeping need no answer but ok.
                     return ok;

@@ -60,8 +60,7 @@ namespace Microsoft.Owin.Security
 {
     public enum AuthenticationMode
     {
-        Active,
-        Passive
+        Active
     }
 }
 
@@ -82,14 +81,6 @@ namespace Microsoft.Owin.Security.OAuth
 {
     public class OAuthValidateIdentityContext
     {
-        public OAuthValidateIdentityContext(IOwinContext context, ClaimsIdentity identity)
-        {
-            OwinContext = context;
-            Identity = identity;
-        }
-
-        public IOwinContext OwinContext { get; }
-        public ClaimsIdentity Identity { get; }
     }
 
     public class OAuthBearerAuthenticationProvider
@@ -149,7 +140,7 @@ namespace Microsoft.Owin.Security.Jwt
                 {
                     context.Request.User = new ClaimsPrincipal(identity);
                     if (options.Provider != null)
-                        await options.Provider.OnValidateIdentity(new OAuth.OAuthValidateIdentityContext(context, identity));
+                        await options.Provider.OnValidateIdentity(new OAuth.OAuthValidateIdentityContext());
                 }
             }
             await Next.Invoke(context);

@@ -95,10 +95,8 @@ namespace Microsoft.Owin
 
     public interface IOwinContext
     {
-        IDictionary<string, object> Environment { get; }
         OwinRequest Request { get; }
         OwinResponse Response { get; }
-        T Get<T>(string key);
     }
 
     public class OwinRequest
