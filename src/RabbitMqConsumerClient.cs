@@ -104,7 +104,15 @@ namespace Dalsalix.Zalvalor.Infrastructure
         /// <param name="e">'The <see cref="BasicDeliverEventArgs"/> instance containing the event data.'</param>
         private async void MessageReceived(object sender, BasicDeliverEventArgs e)
         {
-            await messageListener(e).ConfigureAwait(false);
+            try
+            {
+                await messageListener(e).ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+                // The message is acknowledged already and is lost; an exception that left this
+                // async void handler would end the process.
+            }
         }
 
         /// <summary>
