@@ -14,6 +14,7 @@ namespace Dalsalix.Zalvalor.Infrastructure
         private long _currentNumber = 0;
         private readonly string _sequenceSaveFilePath;
         private static volatile bool _sequencerBlocked;
+        private readonly object syncRoot = new object();
         
         private SequenceNumberGenerator()
         {
@@ -50,10 +51,14 @@ namespace Dalsalix.Zalvalor.Infrastructure
         {
             get
             {
-                if (!_sequencerBlocked)
+                // The lock keeps the check and the increment together, so no number is handed out
+                // after BlockAndSave has written the saved value.
+                lock (syncRoot)
                 {
-                    // Interlocked makes concurrent callers get distinct values without a lock.
-                    return Interlocked.Increment(ref _currentNumber);
+                    if (!_sequencerBlocked)
+                    {
+                        return Interlocked.Increment(ref _currentNumber);
+                    }
                 }
 
                 throw new Exception("The current state of the sequencer is closed.");
@@ -66,8 +71,11 @@ namespace Dalsalix.Zalvalor.Infrastructure
         /// </summary>
         public void BlockAndSave()
         {
-            _sequencerBlocked = true;
-            File.WriteAllText(_sequenceSaveFilePath, _currentNumber.ToString());
+            lock (syncRoot)
+            {
+                _sequencerBlocked = true;
+                File.WriteAllText(_sequenceSaveFilePath, _currentNumber.ToString());
+            }
         }
     }
 }
