@@ -92,7 +92,10 @@ namespace Dalsalix.Zalvalor.Infrastructure
             if (routeDataDict.ContainsKey("api") && (hasValidSite && hasValidTenant) && (hasValidProtocol && hasValidHost))
             {
                 logger.LogVerbose("ZalvalorAuthorizedAttribute - GetRouteData");
-                accessToken = actionContext.Request.Headers.GetValues("Authorization-Token").Single();
+                IEnumerable<string> tokenHeaders;
+                // Without the token header the security service decides on an empty token.
+                if (actionContext.Request.Headers.TryGetValues("Authorization-Token", out tokenHeaders))
+                    accessToken = tokenHeaders.Single();
                 apiRequestMethod = actionContext.Request.Method.ToString();
                 var apiInfo = routeDataDict["api"].ToString().Split('_');
                 if (apiInfo.Length < 2)
