@@ -540,15 +540,15 @@ namespace Dalsalix.Zalvalor.Infrastructure
         /// </summary>
         public async Task<Stream> GetResourceStream(string uri, string oauthBearerToken = "")
         {
-            using (var httpClient = new HttpClient())
+            // The client is not disposed here, since that could cut off the unbuffered stream that
+            // the caller reads; disposing the stream releases the connection.
+            var httpClient = new HttpClient();
+            if (!string.IsNullOrWhiteSpace(oauthBearerToken))
             {
-                if (!string.IsNullOrWhiteSpace(oauthBearerToken))
-                {
-                    httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", oauthBearerToken);
-                }
-
-                return await httpClient.GetStreamAsync(uri);
+                httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", oauthBearerToken);
             }
+
+            return await httpClient.GetStreamAsync(uri);
         }
     }
 }
