@@ -1,3 +1,4 @@
+using System;
 using MongoDB.Driver;
 using Dalsalix.AppSuite.Common;
 
@@ -35,9 +36,9 @@ namespace Dalsalix.Zalvalor.Infrastructure
                 return database;
             }
 
-            // When no connection string is found, reads and writes go to a local default database
-            // instead of failing.
-            return new MongoClient("mongodb://localhost:27017").GetDatabase("_");
+            // A tenant without a connection string fails, rather than sharing one default database
+            // with every other such tenant.
+            throw new Exception(string.Format("No database is registered for tenant {0}.", tenantId));
         }
 
         /// <summary>

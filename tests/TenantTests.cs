@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using Dalsalix.AppSuite.Common;
 using Dalsalix.AppSuite.DataDefination.Core.PrimaryEntities;
 using MongoDB.Bson;
 using MongoDB.Driver;
@@ -61,32 +63,42 @@ namespace Dalsalix.Zalvalor.Infrastructure.Tests
             Assert.Equal(2, database.GetCollection<EmailTemplate>("EmailTemplates").Find(_ => true).ToList().Count);
         }
 
-        [Fact]
-        public void GetTenantDataContext_OpensTheTenantsOwnDatabaseOrTheLocalDefault()
+        /// <summary>
+        /// The context of a request signed in to tenant one.
+        /// </summary>
+        private class TenantOneContextProvider : ISecurityContextProvider
         {
-            var provider = new ZalvalorMongoDbDataContextProvider(TenantRepository.Current, new SecurityContextProvider(TestServers.NewContainer()));
+            public SecurityContext GetSecurityContext() => new SecurityContext { TenantId = TestServers.TenantId };
+
+            public SiteToken CurrentSiteToken => null;
+        }
+
+        [Fact]
+        public void GetTenantDataContext_OpensTheTenantsOwnDatabaseAndRefusesATenantWithout()
+        {
+            var provider = new ZalvalorMongoDbDataContextProvider(TenantRepository.Current, new TenantOneContextProvider());
 
             Assert.Equal(TestServers.TenantId, provider.GetTenantDataContext(TestServers.TenantId).DatabaseNamespace.DatabaseName);
-            Assert.Equal("_", provider.GetTenantDataContext("tenant-two").DatabaseNamespace.DatabaseName);
-            // Outside a request the security context is the empty one, whose tenant is "_".
-            Assert.Equal("_", provider.GetTenantDataContext().DatabaseNamespace.DatabaseName);
+            Assert.Equal(TestServers.TenantId, provider.GetTenantDataContext().DatabaseNamespace.DatabaseName);
+            // Tenant two is registered without a connection string.
+            Assert.Equal("No database is registered for tenant tenant-two.", Assert.Throws<Exception>(() => provider.GetTenantDataContext("tenant-two")).Message);
         }
 
         [Fact]
         public void SessionRepository_FindsTheUsersRefreshTokens()
         {
-            var provider = new ZalvalorMongoDbDataContextProvider(TenantRepository.Current, new SecurityContextProvider(TestServers.NewContainer()));
+            var provider = new ZalvalorMongoDbDataContextProvider(TenantRepository.Current, new TenantOneContextProvider());
             var sessions = new SessionRepository(provider);
             var now = System.DateTime.UtcNow;
 
-            sessions.AddRefreshToken("_", "rt-1", "client", "user-a", "127.0.0.1", now, now.AddDays(1), "a");
-            sessions.AddRefreshToken("_", "rt-2", "client", "user-a", "127.0.0.1", now, now.AddDays(1), "a");
-            sessions.AddRefreshToken("_", "rt-3", "client", "user-b", "127.0.0.1", now, now.AddDays(1), "b");
+            sessions.AddRefreshToken(TestServers.TenantId, "rt-1", "client", "user-a", "127.0.0.1", now, now.AddDays(1), "a");
+            sessions.AddRefreshToken(TestServers.TenantId, "rt-2", "client", "user-a", "127.0.0.1", now, now.AddDays(1), "a");
+            sessions.AddRefreshToken(TestServers.TenantId, "rt-3", "client", "user-b", "127.0.0.1", now, now.AddDays(1), "b");
 
             Assert.Equal(new[] { "rt-1", "rt-2" }, sessions.GetAllRefreshTokens("user-a").OrderBy(t => t));
             Assert.Equal(new[] { "rt-2" }, sessions.GetAllRefreshTokensForTheUserExcept("user-a", "rt-1"));
             Assert.Empty(sessions.GetAllRefreshTokens("user-c"));
-            var stored = new MongoClient("mongodb://localhost:27017").GetDatabase("_").GetCollection<BsonDocument>("Sessions")
+            var stored = new MongoClient("mongodb://localhost:27017").GetDatabase(TestServers.TenantId).GetCollection<BsonDocument>("Sessions")
                 .Find(new BsonDocument("RefreshTokenId", "rt-3")).Single();
             Assert.True(stored["Active"].AsBoolean);
         }
