@@ -32,14 +32,11 @@ namespace Dalsalix.Zalvalor.Infrastructure
 
             foreach (var featureFile in featureFiles)
             {
-                // Read errors are outside the try, so an unreadable file aborts the rebuild rather
-                // than being reported.
-                var text = File.ReadAllText(featureFile);
                 try
                 {
-                    // Each file must hold a JSON array of features; a file that fails adds
-                    // nothing, and the others still load.
-                    var featuresInFile = JArray.Parse(text).ToObject<IEnumerable<Feature>>();
+                    // Each file must hold a JSON array of features; a file that can't be read or
+                    // parsed adds nothing, and the others still load.
+                    var featuresInFile = JArray.Parse(File.ReadAllText(featureFile)).ToObject<IEnumerable<Feature>>();
                     _features.AddRange(featuresInFile);
                 }
                 catch (Exception ex)

@@ -30,7 +30,7 @@ namespace Dalsalix.Zalvalor.Infrastructure
             roller.StaticLogFileName = true;
             roller.ActivateOptions();
 
-            roller.Threshold = new log4net.Core.LevelMap()[level];
+            roller.Threshold = hierarchy.LevelMap[level];
 
             hierarchy.Root.AddAppender(roller);
 

@@ -49,15 +49,14 @@ namespace Dalsalix.Zalvalor.Infrastructure
         {
             var factory = new ConnectionFactory
                           {
-                              HostName = this.hostName,
+                              HostName = hostName,
                               Port = AmqpTcpEndpoint.UseDefaultPort,
                               VirtualHost = "/",
                               ContinuationTimeout = new TimeSpan(0, 0, 2)
                           };
             try
             {
-                // This replaces the connection opened in the constructor without disposing it. The
-                // hostName parameter is ignored and the field is used.
+                // This replaces the connection opened in the constructor without disposing it.
                 rabbitMqConnection = factory.CreateConnection();
                 rabbitMqConnection.ConnectionShutdown += (sender, e) =>
                 {
@@ -90,6 +89,7 @@ namespace Dalsalix.Zalvalor.Infrastructure
         {
             this.messageListener = messageListener;
             // Opens a new channel and consumer, replacing the ones made in the constructor.
+            channel.Dispose();
             channel = rabbitMqConnection.CreateModel();
             channel.QueueDeclare(queueName, false, false, false, null);
             basicConsumer = new EventingBasicConsumer(channel);

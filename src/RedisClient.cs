@@ -24,22 +24,16 @@ namespace Dalsalix.Zalvalor.Infrastructure
         /// </summary>
         public bool AddKeyWithExprity(string key, int sessionLifeSpan)
         {
-            this.connectionMultiplexer.GetDatabase().StringSet(key, 0);
-            var expiryTime = DateTime.UtcNow.AddSeconds(sessionLifeSpan);
-            return this.connectionMultiplexer.GetDatabase().KeyExpire(key, expiryTime);
+            return this.connectionMultiplexer.GetDatabase().StringSet(key, 0, TimeSpan.FromSeconds(sessionLifeSpan));
         }
 
         /// <summary>
-        /// The value write and the expiry are two separate commands. Between them the key exists
-        /// with no expiry, and if the second command fails it stays that way. Each StringSet also
-        /// replaces any earlier value and clears its expiry.
+        /// The value and its expiry, keyLifeSpan seconds from now, are written in one command, so
+        /// the key never exists without expiry. Each call replaces any earlier value and expiry.
         /// </summary>
         public bool AddKeyWithExprity(string key, string value, long keyLifeSpan)
         {
-            this.connectionMultiplexer.GetDatabase().StringSet(key, value);
-            // Expiry is set as an absolute UTC time, now plus keyLifeSpan seconds.
-            var expiryTime = DateTime.UtcNow.AddSeconds(keyLifeSpan);
-            return this.connectionMultiplexer.GetDatabase().KeyExpire(key, expiryTime);
+            return this.connectionMultiplexer.GetDatabase().StringSet(key, value, TimeSpan.FromSeconds(keyLifeSpan));
         }
 
         public bool AddmemberToSet(string setKey, string member)

@@ -153,9 +153,8 @@ namespace Dalsalix.Zalvalor.Infrastructure
             // parts.
             using (var md5 = MD5.Create())
             {
-                // ASCII turns non-ASCII characters into '?', so names that differ only in those
-                // characters give the same key.
-                var stringBytes = Encoding.ASCII.GetBytes(lockId);
+                // UTF-8 keeps names that differ only in non-ASCII characters apart.
+                var stringBytes = Encoding.UTF8.GetBytes(lockId);
                 var hash = md5.ComputeHash(stringBytes);
 
                 // Convert the byte array to a hexadecimal string
