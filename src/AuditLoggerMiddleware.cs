@@ -77,8 +77,8 @@ namespace Dalsalix.Zalvalor.Infrastructure
         /// </summary>
         private static async Task SaveAuditLog(AuditLog auditLog)
         {
-            var securityContextProvider = new ZalvalorMongoDbDataContextProvider(TenantRepository.Current);
-            var dbContext = securityContextProvider.GetTenantDataContext(auditLog.TenantId);
+            var dataContextProvider = new ZalvalorMongoDbDataContextProvider(TenantRepository.Current);
+            var dbContext = dataContextProvider.GetTenantDataContext(auditLog.TenantId);
             var collection = dbContext.GetCollection<AuditLog>("AuditLogs");
             await collection.InsertOneAsync(auditLog);
         }

@@ -28,26 +28,26 @@ namespace Dalsalix.Zalvalor.Infrastructure
             var imageBlobKey = System.Guid.NewGuid().ToString("n");
             // Takes the first four characters of a random file name, which are lowercase letters
             // and digits.
-            var capctha = System.IO.Path.GetRandomFileName().Substring(0, 4);
-            var stream = this.captchaGenerator.Generate(capctha);
-            var isSucessfulToUplad = await this.captchaStorage.UploadCaptcha(imageBlobKey, stream);
+            var captchaString = System.IO.Path.GetRandomFileName().Substring(0, 4);
+            var stream = this.captchaGenerator.Generate(captchaString);
+            var isUploaded = await this.captchaStorage.UploadCaptcha(imageBlobKey, stream);
             // On a failed upload no URI is requested and Success stays false.
-            if (!isSucessfulToUplad)
+            if (!isUploaded)
             {
                 return new Captcha() { CaptchaUri = string.Empty, Success = false };
             }
 
             var captchaUri = await this.captchaStorage.GetCaptchaUri(imageBlobKey);
 
-            var audioClip = new Captcha
+            var captcha = new Captcha
                             {
                                 CaptchaUri = captchaUri,
                                 Success = true,
-                                CaptchaString = capctha
+                                CaptchaString = captchaString
 
                             };
 
-            return audioClip;
+            return captcha;
         }
 
 
@@ -58,25 +58,25 @@ namespace Dalsalix.Zalvalor.Infrastructure
         public async Task<Captcha> GetCaptchaUriAsync(ThrottlingPurposes purpose, string userName, string oauthBearerToken)
         {
             var imageBlobKey = System.Guid.NewGuid().ToString("n");
-            var capctha = System.IO.Path.GetRandomFileName().Substring(0, 4);
-            var stream = this.captchaGenerator.Generate(capctha);
-            var isSucessfulToUplad = await this.captchaStorage.UploadCaptcha(imageBlobKey, stream, oauthBearerToken);
-            if (!isSucessfulToUplad)
+            var captchaString = System.IO.Path.GetRandomFileName().Substring(0, 4);
+            var stream = this.captchaGenerator.Generate(captchaString);
+            var isUploaded = await this.captchaStorage.UploadCaptcha(imageBlobKey, stream, oauthBearerToken);
+            if (!isUploaded)
             {
                 return new Captcha() { CaptchaUri = string.Empty, Success = false, CaptchaString = string.Empty};
             }
 
             var captchaUri = await this.captchaStorage.GetCaptchaUri(imageBlobKey, oauthBearerToken);
 
-            var audioClip = new Captcha
+            var captcha = new Captcha
                             {
                                 CaptchaUri = captchaUri,
                                 Success = true,
-                                CaptchaString = capctha
+                                CaptchaString = captchaString
 
                             };
 
-            return audioClip;
+            return captcha;
         }
     }
 }

@@ -57,16 +57,16 @@ namespace Dalsalix.Zalvalor.Infrastructure
             if (this.keyStore.KeyExists(config.AccessTokenKey))
                 return this.keyStore.GetValue(config.AccessTokenKey);
 
-            var tokenReponse = new TokenResponse();
+            var tokenResponse = new TokenResponse();
 
             if (this.keyStore.KeyExists(config.RefreshTokenKey))
-                tokenReponse = JsonConvert.DeserializeObject<TokenResponse>(this.keyStore.GetValue(config.RefreshTokenKey));
+                tokenResponse = JsonConvert.DeserializeObject<TokenResponse>(this.keyStore.GetValue(config.RefreshTokenKey));
             else
-                tokenReponse = await this.AcquireRefreshToken(config.UserName, config.Password, config.RefreshTokenKey, config.RequestOrigin);
+                tokenResponse = await this.AcquireRefreshToken(config.UserName, config.Password, config.RefreshTokenKey, config.RequestOrigin);
 
             // The client id sent with the refresh grant is taken from the refresh-token response,
             // not from the config.
-            return await this.AcquireAccessToken(config.AccessTokenKey, tokenReponse.RefreshToken, config.RequestOrigin, tokenReponse.ClientId);
+            return await this.AcquireAccessToken(config.AccessTokenKey, tokenResponse.RefreshToken, config.RequestOrigin, tokenResponse.ClientId);
         }
 
         /// <summary>
@@ -95,14 +95,14 @@ namespace Dalsalix.Zalvalor.Infrastructure
                 {
                     var responseText = await response.Content.ReadAsStringAsync();
 
-                    var tokenReponse = JsonConvert.DeserializeObject<TokenResponse>(responseText);
+                    var tokenResponse = JsonConvert.DeserializeObject<TokenResponse>(responseText);
 
                     // The cache life is one minute shorter than the configured token life, so the
                     // cached token drops out before the server expires it. For example, 30 minutes
                     // gives (30 - 1) * 60 = 1740 seconds.
-                    this.keyStore.AddKeyWithExprity(accessTokenKey, tokenReponse.AccessToken, (this.appSettings.AccessTokenExpireTimeSpanInMinute - 1) * 60L);
+                    this.keyStore.AddKeyWithExprity(accessTokenKey, tokenResponse.AccessToken, (this.appSettings.AccessTokenExpireTimeSpanInMinute - 1) * 60L);
 
-                    accessToken = tokenReponse.AccessToken;
+                    accessToken = tokenResponse.AccessToken;
                 }
             }
 
@@ -115,7 +115,7 @@ namespace Dalsalix.Zalvalor.Infrastructure
         /// </summary>
         private async Task<TokenResponse> AcquireRefreshToken(string userName, string password, string refreshTokenKey, string requestOrigin)
         {
-            var tokenReponse = new TokenResponse();
+            var tokenResponse = new TokenResponse();
 
             var content = new Dictionary<string, string>();
             content.Add("grant_type", "password");
@@ -136,7 +136,7 @@ namespace Dalsalix.Zalvalor.Infrastructure
                 {
                     var responseText = await response.Content.ReadAsStringAsync();
 
-                    tokenReponse = JsonConvert.DeserializeObject<TokenResponse>(responseText);
+                    tokenResponse = JsonConvert.DeserializeObject<TokenResponse>(responseText);
 
                     // One minute is kept back here too. For example, 1440 minutes gives 1439 * 60
                     // = 86340 seconds.
@@ -144,7 +144,7 @@ namespace Dalsalix.Zalvalor.Infrastructure
                 }
             }
 
-            return tokenReponse;
+            return tokenResponse;
         }
     }
 }

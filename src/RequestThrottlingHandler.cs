@@ -64,8 +64,8 @@ namespace Dalsalix.Zalvalor.Infrastructure
         public string Retry(ThrottlingPurposes purpose,string userName, string additionalValue)
         {
             var lockId = this.GetCurrentLockId(purpose, userName);
-            var existingLockRequestNew = this.keyStore.GetValue(lockId);
-            var existingLockRequest = SecurityLock.FromSerilizedJson(existingLockRequestNew);
+            var existingLockRequestJson = this.keyStore.GetValue(lockId);
+            var existingLockRequest = SecurityLock.FromSerilizedJson(existingLockRequestJson);
             existingLockRequest.IncrementRetryCount();
             // A blank value keeps the previous extra value rather than clearing it.
             if (!string.IsNullOrWhiteSpace(additionalValue))
@@ -110,8 +110,8 @@ namespace Dalsalix.Zalvalor.Infrastructure
         public int GetRetryCount(ThrottlingPurposes purpose, string userName)
         {
             var lockId = this.GetCurrentLockId(purpose, userName);
-            var existingLockRequestNew = this.keyStore.GetValue(lockId);
-            SecurityLock existingLockRequest = SecurityLock.FromSerilizedJson(existingLockRequestNew);
+            var existingLockRequestJson = this.keyStore.GetValue(lockId);
+            SecurityLock existingLockRequest = SecurityLock.FromSerilizedJson(existingLockRequestJson);
 
             return existingLockRequest.RetryCount;
         }
@@ -124,8 +124,8 @@ namespace Dalsalix.Zalvalor.Infrastructure
         public string GetAdditionalValue(ThrottlingPurposes purpose, string userName)
         {
             string lockId = this.GetCurrentLockId(purpose, userName);
-            string existingLockRequestNew = this.keyStore.GetValue(lockId);
-            SecurityLock existingLockRequest = SecurityLock.FromSerilizedJson(existingLockRequestNew);
+            string existingLockRequestJson = this.keyStore.GetValue(lockId);
+            SecurityLock existingLockRequest = SecurityLock.FromSerilizedJson(existingLockRequestJson);
 
             return existingLockRequest.AdditionalValue;
         }
@@ -193,8 +193,8 @@ namespace Dalsalix.Zalvalor.Infrastructure
         {
             if (this.keyStore.KeyExists(lockId))
             {
-                var existingLockRequestNew = this.keyStore.GetValue(lockId);
-                var existingLockRequest = SecurityLock.FromSerilizedJson(existingLockRequestNew);
+                var existingLockRequestJson = this.keyStore.GetValue(lockId);
+                var existingLockRequest = SecurityLock.FromSerilizedJson(existingLockRequestJson);
                 existingLockRequest.IncrementRetryCount();
                 if (!string.IsNullOrWhiteSpace(additionalValue))
                 {

@@ -38,12 +38,12 @@ namespace Dalsalix.Zalvalor.Infrastructure
             var routeData = actionContext.Request.GetRouteData();
             var routeDataDict = routeData.Route.Defaults;
 
-            IEnumerable<string> protocoHeaders;
-            actionContext.Request.Headers.TryGetValues("ZALVALOR-Resource-Protocol", out protocoHeaders);
+            IEnumerable<string> protocolHeaders;
+            actionContext.Request.Headers.TryGetValues("ZALVALOR-Resource-Protocol", out protocolHeaders);
             bool hasValidProtocol = false;
             string resourceProtocol = "";
-            if (protocoHeaders != null)
-                foreach (var protocol in protocoHeaders)
+            if (protocolHeaders != null)
+                foreach (var protocol in protocolHeaders)
                 {
                     resourceProtocol = protocol;
                     if ((protocol.Equals("http") || protocol.Equals("https")))

@@ -27,11 +27,11 @@ namespace Dalsalix.Zalvalor.Infrastructure
         {
             // The repository decides which server a tenant lives on; the database name is always
             // the tenant id itself.
-            var connectionStrings = tenantRepository.GetTenantDatabaseConnectionString(tenantId);
+            var connectionString = tenantRepository.GetTenantDatabaseConnectionString(tenantId);
 
-            if (!string.IsNullOrWhiteSpace(connectionStrings))
+            if (!string.IsNullOrWhiteSpace(connectionString))
             {
-                var client = new MongoClient(connectionStrings);
+                var client = new MongoClient(connectionString);
                 var database = client.GetDatabase(tenantId);
                 return database;
             }

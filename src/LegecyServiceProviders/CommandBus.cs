@@ -23,8 +23,8 @@ namespace Dalsalix.Zalvalor.Infrastructure.LegecyServiceProviders
             this.container = container;
 	    // The site token is read once, here, and every handler this bus serves gets that same
 	    // token.
-	    var db = this.container.GetInstance<ISecurityContextProvider>();
-	    siteToken = db.CurrentSiteToken;
+	    var securityContextProvider = this.container.GetInstance<ISecurityContextProvider>();
+	    siteToken = securityContextProvider.CurrentSiteToken;
 	    zalvalorLogger = new ZALVALORLogger(new Dalsalix.AppSuite.Logger.Log());
         }
         /// <summary>
