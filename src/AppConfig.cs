@@ -79,7 +79,6 @@ namespace Dalsalix.Zalvalor.Infrastructure
             StorageServiceBaseUrl = settingObj.StorageServiceBaseUrl;
             RabbitMqHost = settingObj.RabbitMqHost;
             ShortMessageServiceBaseUrl = settingObj.ShortMessageServiceBaseUrl;
-            ShortMessageServiceBaseUrl = settingObj.ShortMessageServiceBaseUrl;
             OauthTokenEndPoint = settingObj.OauthTokenEndPoint;
             ZalvalorShortMessageServiceQueueName = settingObj.ZalvalorShortMessageServiceQueueName;
             ZalvalorMailServiceQueueName = settingObj.ZalvalorMailServiceQueueName;

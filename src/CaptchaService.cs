@@ -19,8 +19,7 @@ namespace Dalsalix.Zalvalor.Infrastructure
         /// </summary>
         public async Task<Captcha> GetCaptchaUriAsync(ThrottlingPurposes purpose)
         {
-            var captcha = await GetCaptchaUriAsync(purpose, string.Empty);
-            return captcha;
+            return await GetCaptchaUriAsync(purpose, string.Empty);
         }
 
         public async Task<Captcha> GetCaptchaUriAsync(ThrottlingPurposes purpose, string userName)

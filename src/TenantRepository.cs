@@ -53,7 +53,7 @@ namespace Dalsalix.Zalvalor.Infrastructure
         {
             // SingleOrDefault returns null when no tenant matches and throws if two tenants share
             // the id.
-            return this.tenants.SingleOrDefault(t => t.ItemId == tenantId); ;
+            return this.tenants.SingleOrDefault(t => t.ItemId == tenantId);
         }
 
         public Site GetSiteByHostName(string hostName)

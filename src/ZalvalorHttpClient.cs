@@ -41,7 +41,7 @@ namespace Dalsalix.Zalvalor.Infrastructure
             // still gets an object carrying the status.
             if (result == null) result = Activator.CreateInstance<Res>();
 
-            var httpResult = (object)result as HttpResponse;
+            var httpResult = result as HttpResponse;
             httpResult.HttpStatusCode = statusCode;
             httpResult.RequestUri = requestUri;
             httpResult.ResponsePhrase = reasonPhrase;

@@ -40,7 +40,7 @@ namespace Dalsalix.Zalvalor.Infrastructure.LegecyServiceProviders
             // The "as" cast gives null when the resolved object is not the expected handler type.
             // Handler null checks further down are only logged.
             var handler = container.GetInstance(typeof(ICommandHandler<TCommand>)) as ICommandHandler<TCommand>;
-			zalvalorLogger.CreateInfoLog(this.GetType(), MethodInfo.GetCurrentMethod(), new Dictionary<string, object>(), $"CommandHandler found {handler != (ICommandHandler<TCommand>) null}");
+			zalvalorLogger.CreateInfoLog(this.GetType(), MethodInfo.GetCurrentMethod(), new Dictionary<string, object>(), $"CommandHandler found {handler != null}");
             try
             {
                 // This runs inside the try, so a null handler turns into a NullReferenceException
