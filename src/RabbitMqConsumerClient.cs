@@ -41,10 +41,10 @@ namespace Dalsalix.Zalvalor.Infrastructure
 
         public event EventHandler<ShutdownEventArgs> ConnectionShutdown;
         /// <summary>
-        /// 'Connects the specified host name.'
+        /// Connects the specified host name.
         /// </summary>
         /// <param name="hostName">Name of the host.</param>
-        /// <returns>Returns the statum of Rabbit MQ connection.</returns>
+        /// <returns>Returns the status of the RabbitMQ connection.</returns>
         public string Connect(string hostName)
         {
             var factory = new ConnectionFactory
@@ -81,7 +81,7 @@ namespace Dalsalix.Zalvalor.Infrastructure
         }
 
         /// <summary>
-        /// 'Bind a listener action to RabbitMQ queue.'
+        /// Bind a listener action to RabbitMQ queue.
         /// </summary>
         /// <param name="queueName">Name of the queue.</param>
         /// <param name="messageListener">The message listener.</param>
@@ -98,10 +98,10 @@ namespace Dalsalix.Zalvalor.Infrastructure
         }
 
         /// <summary>
-        /// 'Things to do when a message is received in queue.'
+        /// Things to do when a message is received in queue.
         /// </summary>
-        /// <param name="sender">'The sender.'</param>
-        /// <param name="e">'The <see cref="BasicDeliverEventArgs"/> instance containing the event data.'</param>
+        /// <param name="sender">The sender.</param>
+        /// <param name="e">The <see cref="BasicDeliverEventArgs"/> instance containing the event data.</param>
         private async void MessageReceived(object sender, BasicDeliverEventArgs e)
         {
             try
@@ -116,7 +116,7 @@ namespace Dalsalix.Zalvalor.Infrastructure
         }
 
         /// <summary>
-        /// 'Unbinds a listener action to RabbitMQ queue.'
+        /// Unbinds a listener action to RabbitMQ queue.
         /// </summary>
         /// <param name="queueName">Name of the queue.</param>
         /// <param name="messageListener">The message listener.</param>
